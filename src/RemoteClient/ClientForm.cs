@@ -24,8 +24,8 @@ public partial class ClientForm : Form
     /// </summary>
     private const int MacLen = 16, NonceLen = 12, GcmTagLen = 16;
 
-    // ===== HARDCODED PI TARGET =====
-    private const string PiPublicIp = "203.0.113.10"; // or your DDNS hostname (no :port here)
+    // ===== PI TARGET (PiPublicIp: appSettings in App.config) =====
+    private static readonly string PiPublicIp = System.Configuration.ConfigurationManager.AppSettings["PiPublicIp"]; // or your DDNS hostname (no :port here)
     private const int PiPort = 50000;
     // ===============================
 
@@ -512,6 +512,29 @@ public partial class ClientForm : Form
         b[0] = EvMouseMove;
         b[1] = (byte)(nx & 0xFF); b[2] = (byte)(nx >> 8);
         b[3] = (byte)(ny & 0xFF); b[4] = (byte)(ny >> 8);
+
+        var pkt = BuildEncryptedDataPacket(ChannelControl, b);
+        _udp.Send(pkt, pkt.Length);
+    }
+
+    private void OnMouseDown(object sender, MouseEventArgs e) =>
+        SendMouseButton(e.Button, EvMouseLeftDown, EvMouseRightDown, EvMouseMidDown);
+
+    private void OnMouseUp(object sender, MouseEventArgs e) =>
+        SendMouseButton(e.Button, EvMouseLeftUp, EvMouseRightUp, EvMouseMidUp);
+
+    private void SendMouseButton(MouseButtons button, byte left, byte right, byte middle)
+    {
+        if (!_sendingEnabled || _udp == null) return;
+
+        Span<byte> b = stackalloc byte[1];
+        switch (button)
+        {
+            case MouseButtons.Left: b[0] = left; break;
+            case MouseButtons.Right: b[0] = right; break;
+            case MouseButtons.Middle: b[0] = middle; break;
+            default: return;
+        }
 
         var pkt = BuildEncryptedDataPacket(ChannelControl, b);
         _udp.Send(pkt, pkt.Length);
