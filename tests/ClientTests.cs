@@ -59,7 +59,7 @@ public sealed class ClientTests : IDisposable
         Assert.Equal(2, hello[0]);
         Assert.True(_keys.Verify(hello));
         Assert.False(new PairKeys("other").Verify(hello));
-        WaitUntil(() => Status() == "Pi: 127.0.0.1:50000 | Session: 11111111-1111-1111-1111-111111111111 | Sending: ON");
+        Assert.Equal("Pi: 127.0.0.1:50000 | Session: 11111111-1111-1111-1111-111111111111 | Sending: ON", Status());
     }
 
     [Fact]
