@@ -18,11 +18,16 @@ using System.Threading;
 namespace PiHost;
 
 /// <summary>The keys both ends derive from one pair code, and the packets they seal with them.</summary>
-public sealed class PairKeys(string pairCode)
+public sealed class PairKeys
 {
     public const byte ClientHello = 2, Data = 3, ChannelControl = 1, ChannelVideo = 2;
-    private readonly byte[] _sessionKey = SHA256.HashData(Encoding.UTF8.GetBytes("ElsatiaRemote|" + pairCode));
-    private byte[] EncKey => SHA256.HashData([.. _sessionKey, (byte)'E', (byte)'N', (byte)'C']);
+    private readonly byte[] _sessionKey, _encKey;
+
+    public PairKeys(string pairCode)
+    {
+        _sessionKey = SHA256.HashData(Encoding.UTF8.GetBytes("ElsatiaRemote|" + pairCode));
+        _encKey = SHA256.HashData([.. _sessionKey, (byte)'E', (byte)'N', (byte)'C']);
+    }
 
     private byte[] Mac(byte[] packet)
     {
@@ -41,7 +46,7 @@ public sealed class PairKeys(string pairCode)
         sid.ToByteArray().CopyTo(pkt, 1);
         pkt[17] = channel;
         RandomNumberGenerator.Fill(pkt.AsSpan(18, 12));
-        using (var aes = new AesGcm(EncKey))
+        using (var aes = new AesGcm(_encKey))
             aes.Encrypt(pkt.AsSpan(18, 12), payload, pkt.AsSpan(30, payload.Length), pkt.AsSpan(30 + payload.Length, 16));
         Mac(pkt).CopyTo(pkt, pkt.Length - 16);
         return pkt;
@@ -54,7 +59,7 @@ public sealed class PairKeys(string pairCode)
         var payload = new byte[pkt.Length - 62];
         try
         {
-            using var aes = new AesGcm(EncKey);
+            using var aes = new AesGcm(_encKey);
             aes.Decrypt(pkt.AsSpan(18, 12), pkt.AsSpan(30, payload.Length), pkt.AsSpan(30 + payload.Length, 16), payload);
             return payload;
         }
