@@ -78,9 +78,10 @@ internal static class FirewallHelper
             // If the user declines the UAC prompt, Process.Start throws, the catch below swallows
             // it, and no sentinel is written, so the question returns next run.
             using var p = Process.Start(psi);
-            // Waits at most 8000 ms (8 seconds); the sentinel is written whether or not netsh has
-            // finished by then.
-            p?.WaitForExit(8000);
+            // Waits at most 8000 ms (8 seconds); unless netsh has finished by then with exit code 0,
+            // no sentinel is written, so the next start tries again.
+            if (p != null && (!p.WaitForExit(8000) || p.ExitCode != 0))
+                return;
 
             // --- Stamp success so we never ask again ---
             File.WriteAllText(sentinelFile, DateTime.UtcNow.ToString("O"));

@@ -21,7 +21,7 @@ public sealed class ClientTests : IDisposable
 {
     private const string PairCode = "test-pair";
     private const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
-    private readonly UdpClient _pi = new(new IPEndPoint(IPAddress.Loopback, 50000));
+    private UdpClient _pi = new(new IPEndPoint(IPAddress.Loopback, 50000));
     private readonly PairKeys _keys = new(PairCode);
     private ClientForm _form;
     private Thread _ui;
@@ -106,6 +106,9 @@ public sealed class ClientTests : IDisposable
         Raise("OnMouseDown", new MouseEventArgs(MouseButtons.XButton1, 1, 5, 5, 0));
         Raise("OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 5, 5, -120));
         Assert.Equal([17, 0x88, 0xFF], NextEvent());
+        var view = Field<PictureBox>("_view"); // over most of the window
+        Raise("OnMouseDown", new MouseEventArgs(MouseButtons.Left, 1, 5, 5, 0), view);
+        Assert.Equal([11], NextEvent());
 
         var screen = SystemInformation.VirtualScreen;
         _form.Invoke(new Action(() => Cursor.Position = new Point(screen.Right - 1, screen.Top))); // in order with its reads
@@ -115,7 +118,7 @@ public sealed class ClientTests : IDisposable
         Raise("OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 6, 6, 0)); // same position: not sent
         _form.Invoke(new Action(() => Cursor.Position = new Point(screen.Left, screen.Bottom - 1)));
         Thread.Sleep(10);
-        Raise("OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 5, 5, 0));
+        Raise("OnMouseMove", new MouseEventArgs(MouseButtons.None, 0, 5, 5, 0), view);
         Assert.Equal([10, 0, 0, 0xFF, 0xFF], NextEvent(skipped: 0));
     }
 
@@ -124,6 +127,9 @@ public sealed class ClientTests : IDisposable
     {
         Start();
         Receive(out var client);
+        _pi.Close(); // the host restarts: a ping meets the closed port
+        Thread.Sleep(1500);
+        _pi = new UdpClient(new IPEndPoint(IPAddress.Loopback, 50000));
         var sid = Guid.Parse("11111111-1111-1111-1111-111111111111");
         void Send(PairKeys keys, byte[] payload, int flip = -1)
         {
@@ -150,12 +156,11 @@ public sealed class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Updates_NotInstalledBuild_SaysSoAfterStartAndOnTheButton()
+    public void Updates_NotInstalledBuild_SaysSoOnTheButtonOnly()
     {
         Start();
-        var box = WaitFor(() => OpenForms().FirstOrDefault(f => f.Text == "Not Installed"), 6000);
-        box.Invoke(new Action(box.Close));
-        WaitUntil(() => !OpenForms().Contains(box));
+        Thread.Sleep(4000); // past the automatic check
+        Assert.DoesNotContain(OpenForms(), f => f.Text == "Not Installed");
         _form.BeginInvoke(new Action(Field<Button>("_updateBtn").PerformClick));
         WaitFor(() => OpenForms().FirstOrDefault(f => f.Text == "Not Installed"));
     }
@@ -227,9 +232,9 @@ public sealed class ClientTests : IDisposable
 
     private Size ViewSize() => (Size)_form.Invoke(new Func<Size>(() => Field<PictureBox>("_view").Image?.Size ?? Size.Empty));
 
-    /// <summary>Raises a Control event the way input does, through the form's own OnXxx method.</summary>
-    private void Raise(string method, EventArgs args) => _form.Invoke(new Action(() =>
-        typeof(Control).GetMethod(method, Private, null, [args.GetType()], null).Invoke(_form, [args])));
+    /// <summary>Raises a Control event the way input does, through the OnXxx method of the form or a control on it.</summary>
+    private void Raise(string method, EventArgs args, Control target = null) => _form.Invoke(new Action(() =>
+        typeof(Control).GetMethod(method, Private, null, [args.GetType()], null).Invoke(target ?? _form, [args])));
 
     private byte[] Receive(out IPEndPoint from)
     {

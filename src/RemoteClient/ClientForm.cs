@@ -162,12 +162,12 @@ public partial class ClientForm : Form
 
         _updateBtn.Click += async (_, _) => await DoUpdateAsync();
 
-        // Checks automatically 2.5 s after construction with no status callback, so the title is
-        // unchanged. All exceptions are swallowed.
+        // Checks automatically 2.5 s after construction, on the UI thread, with no status callback,
+        // so the title is unchanged and no message box shows. All exceptions are swallowed.
         Task.Run(async () =>
         {
             await Task.Delay(2500);
-            try { await CheckAndApplyUpdatesAsync(UpdateFeedUrl); } catch { }
+            try { await (Task)Invoke(new Func<Task>(() => CheckAndApplyUpdatesAsync(UpdateFeedUrl))); } catch { }
         });
 
         // Lets the form see key events before the focused child control.
@@ -183,6 +183,13 @@ public partial class ClientForm : Form
         MouseDown += OnMouseDown;
         MouseUp += OnMouseUp;
         MouseWheel += OnMouseWheel;
+        // The video view and its overlay cover most of the window, so they get the mouse over it.
+        foreach (var c in new Control[] { _view, _overlay })
+        {
+            c.MouseMove += OnMouseMove;
+            c.MouseDown += OnMouseDown;
+            c.MouseUp += OnMouseUp;
+        }
 
         FirewallHelper.EnsureUdpAppRulePromptedOnce("ElsatiaRemoteClient");
     }
@@ -581,6 +588,12 @@ public partial class ClientForm : Form
             {
                 packet = udp.Receive(ref remote);
             }
+            catch (SocketException ex) when (ex.SocketErrorCode is SocketError.ConnectionReset or SocketError.ConnectionRefused)
+            {
+                // An ICMP port unreachable (the host not yet listening, or restarting) fails one
+                // Receive; the socket stays usable.
+                continue;
+            }
             catch
             {
                 // Closing the socket in StopAll makes the blocking Receive throw, and that is what
@@ -770,10 +783,11 @@ public partial class ClientForm : Form
             status?.Invoke("Checking for updates...");
 
             var mgr = new Velopack.UpdateManager(feedUrl);
-            // Only a Velopack-installed build can update. Other builds just show a message.
+            // Only a Velopack-installed build can update. Other builds just show a message when the
+            // user asked (a status callback is given); the automatic check shows none.
             if (!mgr.IsInstalled)
             {
-                MessageBox.Show(
+                if (status != null) MessageBox.Show(
                     "This build is not installed via Velopack.\n\nRun the generated Setup.exe from your Releases folder to install it.\nThen open the installed app and updates will work.",
                     "Not Installed",
                     MessageBoxButtons.OK,
@@ -787,7 +801,7 @@ public partial class ClientForm : Form
             if (updateInfo == null)
             {
                 status?.Invoke("Up to date");
-                MessageBox.Show("You're already on the latest version.", "Up to date", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                if (status != null) MessageBox.Show("You're already on the latest version.", "Up to date", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
 
@@ -836,7 +850,7 @@ public partial class ClientForm : Form
         catch (Exception ex)
         {
             status?.Invoke("Update failed");
-            MessageBox.Show(ex.ToString(), "Update Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+            if (status != null) MessageBox.Show(ex.ToString(), "Update Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
         }
     }
 
