@@ -267,16 +267,16 @@ public sealed class ClientTests : IDisposable
         return ms.ToArray();
     }
 
-    private static T WaitFor<T>(Func<T> probe, int ms = 5000) where T : class
+    private static T WaitFor<T>(Func<T> probe) where T : class
     {
         T value = null;
-        WaitUntil(() => (value = probe()) != null, ms);
+        WaitUntil(() => (value = probe()) != null);
         return value;
     }
 
-    private static void WaitUntil(Func<bool> condition, int ms = 5000)
+    private static void WaitUntil(Func<bool> condition)
     {
-        var deadline = DateTime.UtcNow.AddMilliseconds(ms);
+        var deadline = DateTime.UtcNow.AddMilliseconds(5000);
         while (!condition())
         {
             Assert.True(DateTime.UtcNow < deadline, "timed out");
