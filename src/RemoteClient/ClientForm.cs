@@ -750,8 +750,8 @@ public partial class ClientForm : Form
         // CompareExchange with equal values serves as an atomic read.
         int disp = Interlocked.CompareExchange(ref _framesDisplayed, 0, 0);
         int comp = Interlocked.CompareExchange(ref _framesCompleted, 0, 0);
-        int dashOld = Interlocked.CompareExchange(ref _framesDroppedOld, 0, 0);
-        int dashExp = Interlocked.CompareExchange(ref _framesDroppedExpired, 0, 0);
+        int droppedOld = Interlocked.CompareExchange(ref _framesDroppedOld, 0, 0);
+        int droppedExpired = Interlocked.CompareExchange(ref _framesDroppedExpired, 0, 0);
         int rawSent = Interlocked.CompareExchange(ref _rawPktsSent, 0, 0);
 
         // The deltas are per timer tick, which is about one second. Example: 250,000 bytes in a
@@ -771,7 +771,7 @@ public partial class ClientForm : Form
             $"FPS: {dDisp}\r\n" +
             $"kbps in: {kbps:0}\r\n" +
             $"frames: disp {disp} / asm {comp}\r\n" +
-            $"drop: old {dashOld}  exp {dashExp}\r\n" +
+            $"drop: old {droppedOld}  exp {droppedExpired}\r\n" +
             $"inflight: {inflight}\r\n" +
             $"sent: {rawSent}";
     }
