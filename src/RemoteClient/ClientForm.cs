@@ -398,7 +398,7 @@ public partial class ClientForm : Form
 
         // The smallest valid packet is 62 bytes: header 18, nonce 12, empty cipher, tag 16, MAC
         // 16.
-        if (packet.Length < 1 + 16 + 1 + NonceLen + GcmTagLen + 16) return false;
+        if (packet.Length < 1 + 16 + 1 + NonceLen + GcmTagLen + MacLen) return false;
         if (packet[0] != Data) return false;
 
         channel = packet[17];
@@ -407,12 +407,11 @@ public partial class ClientForm : Form
         // dropped.
         if (!VerifyMac(packet, _sessionKey)) return false;
 
-        int macOffset = packet.Length - 16;
-        int cipherAndTagEnd = macOffset;
+        int macOffset = packet.Length - MacLen;
 
         int nonceOff = 18;
         int cipherOff = nonceOff + NonceLen;
-        int cipherLen = cipherAndTagEnd - GcmTagLen - cipherOff;
+        int cipherLen = macOffset - GcmTagLen - cipherOff;
         if (cipherLen < 0) return false;
 
         Span<byte> nonce = packet.AsSpan(nonceOff, NonceLen);
